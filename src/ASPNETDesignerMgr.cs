@@ -102,10 +102,10 @@ namespace ELLEDEX
 				System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 			controlString = r7.Replace(controlString,"");
 		
-			// Catches an unquoted value, which runs up to the next quote or whitespace. It must
+			// Catches an unquoted value, which runs up to the next quote, whitespace or tag end. It must
 			// come after the two forms above, or it would cut a quoted or data-bound value partway
 			// and leave the rest behind.
-			r7 = new System.Text.RegularExpressions.Regex("AutoPostBack[ \t\n]*=[ \t\n]*[^\" \t\n]*",
+			r7 = new System.Text.RegularExpressions.Regex("AutoPostBack[ \t\n]*=[ \t\n]*[^\" \t\n/>]*",
 				System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 			controlString = r7.Replace(controlString,"");
 

@@ -45,6 +45,14 @@ namespace ELLEDEX
 			Assert.Equal("<span id=\"Label1\">a</span>", html);
 		}
 
+		[Theory]
+		[InlineData("<asp:Label runat=\"server\" Text=\"a\" AutoPostBack=true/>")]
+		[InlineData("<asp:Label runat=\"server\" Text=\"a\" AutoPostBack=true></asp:Label>")]
+		public void StripsUnquotedAutoPostBackBeforeTagEnd(string markup)
+		{
+			Assert.Equal("<span id=\"Label1\">a</span>", designerMgr.Translate(markup, ""));
+		}
+
 		[Fact]
 		public void RegisterDirectiveAddsTagPrefix()
 		{
