@@ -131,8 +131,7 @@ namespace ELLEDEX
 				code = ControlParser.ParseControl(
 					(IDesignerHost) designerHost,
 					controlString, directives);
-				// A null parse result returns an empty string and records no error, which is the
-				// same result as a failure.
+				// A null parse result returns an empty string and records no error.
 				if (null == code) return "";
 				// Designers may need a non-null ID; e.g. a DataGrid gets "DataGrid1".
 				if (null == code.ID) code.ID = code.GetType().Name + "1";
@@ -141,7 +140,7 @@ namespace ELLEDEX
 				DesignerAttribute da = (DesignerAttribute) TypeDescriptor.GetAttributes(type) [typeof(DesignerAttribute)];
 				// Assumes the control type carries a DesignerAttribute whose type resolves and has
 				// a public parameterless constructor. Otherwise a null reference ends up in the
-				// general catch, which returns an empty string with no message.
+				// general catch, which returns an empty string and records the exception.
 				Type designerType = Type.GetType(da.DesignerTypeName);
 				ControlDesigner cd = (ControlDesigner) designerType.GetConstructor(new Type[] {}).Invoke(new object[]{});
 
@@ -157,7 +156,8 @@ namespace ELLEDEX
 					errorMessage = errorMessage + e.GetType() + ": " + e.Message;
 				else errorMessage = errorMessage + e.GetType() + ": Unknown error";
 				return "";
-			} catch(Exception ) {
+			} catch(Exception e) {
+				errorMessage = errorMessage + e.GetType() + ": " + e.Message;
 				return "";
 			}
 		}
