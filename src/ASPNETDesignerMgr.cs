@@ -441,6 +441,7 @@ namespace ELLEDEX
 				return System.Reflection.Assembly.Load(a);
 			} catch(Exception x) {
 				DesignerMgr.AddNote ("Problem (" + x.Message + ")\n");
+				if (b) throw;
 				return null;
 			}
 }
