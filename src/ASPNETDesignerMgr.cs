@@ -31,7 +31,6 @@ namespace ELLEDEX
 			// The intention for this is to transform databound
 			// controls into templatecolumn controls
 			string [] colTypes;
-			string t;
 			System.Text.RegularExpressions.Regex r1;
 			System.Text.RegularExpressions.Regex r2;
 			System.Text.RegularExpressions.Regex r3;
@@ -45,8 +44,7 @@ namespace ELLEDEX
 			// AutoPostBack stripping below runs on every control.
 			if(System.Text.RegularExpressions.Regex.IsMatch(controlString,"<asp:datagrid", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) {
 				colTypes = new string [] { "Bound", "Button", "EditCommand", "HyperLink" };
-				foreach (string _t in colTypes) {
-					t = _t;
+				foreach (string t in colTypes) {
 					
 					// First look for the pattern: <asp:QQQColumn, anything, and headerText="Blah", and />
 					r1 = new System.Text.RegularExpressions.Regex("<ASP:" + t + "Column[^>]*(?<ht>HeaderText\\s*=\\s*[\"'][^\"']+[\"'])[^>]*/>", 
