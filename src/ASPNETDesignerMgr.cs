@@ -127,7 +127,7 @@ namespace ELLEDEX
 				controlString = FixControl(controlString);
 
 				code = ControlParser.ParseControl(
-					(IDesignerHost) designerHost,
+					designerHost,
 					controlString, directives);
 				// A null parse result returns an empty string and records no error.
 				if (null == code) return "";
@@ -144,7 +144,7 @@ namespace ELLEDEX
 
 				// We set the component explicitly because we
 				// no longer have a designer attached representation
-				cd.Initialize((IComponent)code);
+				cd.Initialize(code);
 
 				string currentRenderText = cd.GetDesignTimeHtml();
 				return currentRenderText;
