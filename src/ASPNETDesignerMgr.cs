@@ -146,8 +146,7 @@ namespace ELLEDEX
 				// no longer have a designer attached representation
 				cd.Initialize(code);
 
-				string currentRenderText = cd.GetDesignTimeHtml();
-				return currentRenderText;
+				return cd.GetDesignTimeHtml();
 				
 			} catch(HttpParseException e) {
 				if (e.Message != "")
