@@ -441,7 +441,7 @@ namespace ELLEDEX
 				if (b) throw;
 				return null;
 			}
-}
+		}
 
 		public Type GetType(string s)
 		{
