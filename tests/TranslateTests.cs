@@ -34,22 +34,15 @@ namespace ELLEDEX
 		}
 
 		[Theory]
-		[InlineData("AutoPostBack=\"true\"")]
-		[InlineData("AutoPostBack=<%# Bind(\"x\") %>")]
-		[InlineData("autopostback = true")]
-		[InlineData("AutoPostBack")]
-		public void StripsAutoPostBack(string attribute)
-		{
-			// Label has no AutoPostBack property, so one left in would be a parse error.
-			string html = designerMgr.Translate("<asp:Label runat=\"server\" " + attribute + " Text=\"a\" />", "");
-			Assert.Equal("<span id=\"Label1\">a</span>", html);
-		}
-
-		[Theory]
+		[InlineData("<asp:Label runat=\"server\" AutoPostBack=\"true\" Text=\"a\" />")]
+		[InlineData("<asp:Label runat=\"server\" AutoPostBack=<%# Bind(\"x\") %> Text=\"a\" />")]
+		[InlineData("<asp:Label runat=\"server\" autopostback = true Text=\"a\" />")]
+		[InlineData("<asp:Label runat=\"server\" AutoPostBack Text=\"a\" />")]
 		[InlineData("<asp:Label runat=\"server\" Text=\"a\" AutoPostBack=true/>")]
 		[InlineData("<asp:Label runat=\"server\" Text=\"a\" AutoPostBack=true></asp:Label>")]
-		public void StripsUnquotedAutoPostBackBeforeTagEnd(string markup)
+		public void StripsAutoPostBack(string markup)
 		{
+			// Label has no AutoPostBack property, so one left in would be a parse error.
 			Assert.Equal("<span id=\"Label1\">a</span>", designerMgr.Translate(markup, ""));
 		}
 
